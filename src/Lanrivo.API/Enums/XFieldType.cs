@@ -1,0 +1,17 @@
+namespace Lanrivo
+{
+    public enum XFieldType
+    {
+        ftNone = 0,
+        ftSmallInt,
+        ftInteger,
+        ftFloat,
+        ftString,
+        ftDateTime,
+        ftBlob,
+        ftMemo,
+        ftAutoInc,
+        ftWideString,
+        ftWideMemo
+    }
+}
