@@ -67,6 +67,12 @@ namespace Lanrivo
             Programs.Add(this);
         }
 
+        internal unsafe void SetInfo(int dbinfo)
+        {
+            enc = Encoding.GetEncoding(((XConn*)dbinfo)->FCodePage);
+            Info = new XConnectionInfo(dbinfo, enc);
+        }
+
         internal void ClearAll()
         {
             if (Forms != null)
