@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using System.Windows.Interop;
 
@@ -9,10 +10,16 @@ namespace Lanrivo {
 
     internal FormInfo(object acontrol){
       form = acontrol;
-      if (acontrol.GetType() == typeof(HwndSource))
-        Handle = ((HwndSource) acontrol).Handle.ToInt32();
+      if (!(acontrol is Control))
+        Handle = HwndSourceHandle(acontrol);
       else
         Handle = ((Control) acontrol).Handle.ToInt32();
+    }
+
+    // WPF stays out of the method WinForms runs through: Mono has no PresentationCore
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static int HwndSourceHandle(object acontrol){
+      return ((HwndSource) acontrol).Handle.ToInt32();
     }
   }
 }

@@ -37,7 +37,7 @@ namespace Lanrivo {
         if (Ptr != 0)
           xs = XSupport.FindPrg(Ptr);
 
-        if (msg >= ModuleMessage.BeforeDelete && msg <= ModuleMessage.LoadForm){
+        if (msg >= ModuleMessage.BeforePost && msg <= ModuleMessage.LoadForm){
           xm = xs.GetModuleFromHandle(Data, false, false);
           if (xm != null)
             xm.DoModuleMessage(msg, Ext);

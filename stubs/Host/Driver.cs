@@ -8,7 +8,7 @@ using Lanrivo;
 
 namespace LanrivoHost
 {
-    public static unsafe class Driver
+    public static class Driver
     {
         static Host host;
         static HostPrg prg;
@@ -50,11 +50,6 @@ namespace LanrivoHost
             return string.Join(" ", w.Skip(from));
         }
 
-        static int DelphiStr(string s)
-        {
-            return host.Add(new DelphiStr { Value = s });
-        }
-
         static string Run(string line)
         {
             string[] w = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -73,9 +68,7 @@ namespace LanrivoHost
                         w.Length > 4 ? DateTime.Parse(w[4]) : DateTime.Today, w.Contains("admin"));
                     return "program " + prg.Handle + ", user " + host.UserId(w.Length > 1 ? w[1] : "admin");
                 case "load":
-                    var asm = Host.AllocA(Rest(w, 1), host.Enc);
-                    host.Send(prg.Handle, 2, asm.ToInt32(), 0);
-                    Marshal.FreeHGlobal(asm);
+                    host.LoadAssembly(prg, Rest(w, 1));
                     return "loaded";
                 case "module":
                     m = host.NewModule(prg, w[1]);
@@ -98,50 +91,20 @@ namespace LanrivoHost
                 case "batch": return host.Batch(m) + " row(s)";
                 case "event": return "result " + host.FireEvent(m, w[2], w.Length > 3 ? int.Parse(w[3]) : 0);
                 case "form":
-                    var name = Host.AllocA(w[1], host.Enc);
-                    var prms = Host.AllocA(w.Length > 2 ? Rest(w, 2) : "", host.Enc);
-                    try
-                    {
-                        host.Send(prg.Handle, 6, name.ToInt32(), prms.ToInt32());
-                        return "form " + *(int*)prms;
-                    }
-                    finally { Marshal.FreeHGlobal(name); Marshal.FreeHGlobal(prms); }
+                    return "form " + host.OpenForm(prg, w[1], Rest(w, 2));
                 case "closeform":
-                    host.Send(prg.Handle, 7, int.Parse(w[1]), 0);
+                    host.CloseHandle(prg, int.Parse(w[1]));
                     return "closed";
                 case "call":
-                    int* p = stackalloc int[4];
-                    p[0] = DelphiStr(w[1]);
-                    p[1] = DelphiStr(w[2]);
-                    p[2] = DelphiStr(Rest(w, 3));
-                    p[3] = DelphiStr("");
-                    host.Send(prg.Handle, 20, (int)p, 0);
-                    return host.Get<DelphiStr>(p[3]).Value;
+                    return host.CallFunction(prg, w[1], w[2], Rest(w, 3));
                 case "xml":
                     // xml FILE DATASET schema|noschema TABLE...
-                    int* data = stackalloc int[w.Length];
-                    for (int i = 4; i < w.Length; i++)
-                        data[i - 4] = host.AddTable(host.Query("SELECT * FROM " + w[i]));
-                    IntPtr file = Host.AllocA(w[1], host.Enc), ds = Host.AllocA(w[2], host.Enc);
-                    int* x = stackalloc int[4];
-                    x[0] = w.Length - 4;
-                    x[1] = w[3] == "schema" ? 1 : 0;
-                    x[2] = file.ToInt32();
-                    x[3] = ds.ToInt32();
-                    host.Send(prg.Handle, 8, (int)data, (int)x);
+                    host.WriteXml(prg, w[1], w[2], w[3] == "schema", w.Skip(4).Select(name => host.Query("SELECT * FROM " + name)).ToArray());
                     return File.ReadAllText(w[1]);
                 case "access":
-                    int rights = -1;
-                    fixed (char* o = w[1])
-                        host.Send(prg.Handle, 21, (int)o, (int)&rights);
-                    return "rights " + rights;
+                    return "rights " + host.AccessRights(prg, w[1]);
                 case "ext":
-                    int* e = stackalloc int[3];
-                    e[0] = DelphiStr(w[1]);
-                    e[1] = DelphiStr(Rest(w, 2));
-                    e[2] = DelphiStr("");
-                    host.Send(prg.Handle, 22, (int)e, 0);
-                    return host.Get<DelphiStr>(e[2]).Value;
+                    return host.ExtCommand(prg, w[1], Rest(w, 2));
                 case "sql":
                     string sql = Rest(w, 1);
                     if (!sql.StartsWith("select", StringComparison.OrdinalIgnoreCase)) return host.Exec(sql) + " row(s)";

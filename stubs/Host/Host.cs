@@ -100,12 +100,96 @@ namespace LanrivoHost
         {
             int r = XCall4(net, prg, msg, data, ext);
             if (r == -1)
-            {
-                sbyte* buf = stackalloc sbyte[512];
-                XCall4(net, 0, 5, (int)buf, 0);
-                throw new HostError(-1, Str(buf));
-            }
+                throw new HostError(-1, GetException());
             return r;
+        }
+
+        /// <summary>GetException: the text of the library's last exception, handed over once</summary>
+        public string GetException()
+        {
+            sbyte* buf = stackalloc sbyte[512];
+            XCall4(net, 0, 5, (int)buf, 0);
+            return Str(buf);
+        }
+
+        public void LoadAssembly(HostPrg prg, string path)
+        {
+            IntPtr asm = AllocA(path, Enc);
+            try { Send(prg.Handle, 2, asm.ToInt32(), 0); }
+            finally { Marshal.FreeHGlobal(asm); }
+        }
+
+        /// <summary>OpenForm "ASSEMBLY;Type" with call params: the handle of the embedded form</summary>
+        public int OpenForm(HostPrg prg, string form, string callparams)
+        {
+            IntPtr name = AllocA(form, Enc), prms = AllocA(callparams, Enc);
+            try
+            {
+                Send(prg.Handle, 6, name.ToInt32(), prms.ToInt32());
+                return *(int*)prms;
+            }
+            finally { Marshal.FreeHGlobal(name); Marshal.FreeHGlobal(prms); }
+        }
+
+        public void CloseHandle(HostPrg prg, int handle)
+        {
+            Send(prg.Handle, 7, handle, 0);
+        }
+
+        public string DelphiValue(int handle)
+        {
+            return Get<DelphiStr>(handle).Value;
+        }
+
+        int DelphiStr(string s)
+        {
+            return Add(new DelphiStr { Value = s });
+        }
+
+        /// <summary>CallFunction: Type.Method(XSupport, string) of an assembly, through the host's Delphi strings</summary>
+        public string CallFunction(HostPrg prg, string assembly, string function, string prm)
+        {
+            int* p = stackalloc int[4];
+            p[0] = DelphiStr(assembly);
+            p[1] = DelphiStr(function);
+            p[2] = DelphiStr(prm);
+            p[3] = DelphiStr("");
+            Send(prg.Handle, 20, (int)p, 0);
+            return DelphiValue(p[3]);
+        }
+
+        public void WriteXml(HostPrg prg, string file, string dataset, bool schema, params MemTable[] tables)
+        {
+            int* data = stackalloc int[tables.Length];
+            for (int i = 0; i < tables.Length; i++)
+                data[i] = AddTable(tables[i]);
+            IntPtr f = AllocA(file, Enc), ds = AllocA(dataset, Enc);
+            int* x = stackalloc int[4];
+            x[0] = tables.Length;
+            x[1] = schema ? 1 : 0;
+            x[2] = f.ToInt32();
+            x[3] = ds.ToInt32();
+            try { Send(prg.Handle, 8, (int)data, (int)x); }
+            finally { Marshal.FreeHGlobal(f); Marshal.FreeHGlobal(ds); }
+        }
+
+        /// <summary>AccessRights: what the program's AccessDlg answers for the object, -1 when it has none</summary>
+        public int AccessRights(HostPrg prg, string objname)
+        {
+            int rights = -1;
+            fixed (char* o = objname)
+                Send(prg.Handle, 21, (int)o, (int)&rights);
+            return rights;
+        }
+
+        public string ExtCommand(HostPrg prg, string job, string data)
+        {
+            int* e = stackalloc int[3];
+            e[0] = DelphiStr(job);
+            e[1] = DelphiStr(data);
+            e[2] = DelphiStr("");
+            Send(prg.Handle, 22, (int)e, 0);
+            return DelphiValue(e[2]);
         }
 
         /// <summary>Opens a program as the ERP does: InitControlFunction, then OpenPrg with the invoke
@@ -202,7 +286,7 @@ namespace LanrivoHost
         public static IntPtr AllocA(string s, Encoding enc)
         {
             byte[] b = enc.GetBytes(s + "\0");
-            IntPtr p = Marshal.AllocHGlobal(b.Length);
+            IntPtr p = Marshal.AllocHGlobal(Math.Max(b.Length, 4)); // OpenForm writes a handle over its call params
             Marshal.Copy(b, 0, p, b.Length);
             return p;
         }

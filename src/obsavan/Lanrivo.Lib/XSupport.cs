@@ -395,7 +395,7 @@ namespace Lanrivo
             var type = aform.GetType();
             if (type.IsSubclassOf(typeof(Form)))
                 ((Form)aform).Close();
-            if (type != typeof(System.Windows.Interop.HwndSource))
+            if (aform is Control) // not an HwndSource, without naming WPF, which Mono lacks
                 ((Control)aform).Dispose();
         }
 
