@@ -353,7 +353,7 @@ namespace Lanrivo {
             XInterop.Invoke(Ptr, XFunctions.AnalyzeStringList, (int) (&Count), (int) (&Len), 0);
             
             if (Len > 0){
-              names = new string[Len];
+              names = new string[Count];
               
               IntPtr p = Marshal.AllocCoTaskMem(Len + 10);
               void *q = p.ToPointer();

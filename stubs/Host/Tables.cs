@@ -213,6 +213,8 @@ namespace LanrivoHost
                 }
             }
             t.RecNo = t.Rows.Count > 0 ? 1 : 0;
+            var from = System.Text.RegularExpressions.Regex.Match(sql, @"\bFROM\s+(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            t.Name = from.Success ? from.Groups[1].Value.ToUpperInvariant() : "QUERY";
             return t;
         }
 
