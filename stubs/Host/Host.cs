@@ -374,7 +374,7 @@ namespace LanrivoHost
             }
             if ((int)f >= 31 && (int)f <= 61)
                 return TableCall(Table(prm0), f, prm2, prm3, prm4);
-            if ((int)f <= 26)
+            if ((int)f <= 26 || f == XFunctions.XSupport_CallPublished && Get<HostModule>(prm0) != null)
                 return ModuleCall(Module(prm0), f, prm2, prm3, prm4);
             return SupportCall(prm0, f, prm2, prm3, prm4);
         }

@@ -30,7 +30,6 @@ namespace LanrivoHost
         public int Callback;
         public HostModule Parent;
         public string Focused, DocPrint;
-        public object[] Clipboard;
         public bool FormClosed;
     }
 
@@ -45,6 +44,8 @@ namespace LanrivoHost
 
     public unsafe partial class Host
     {
+        /// <summary>The record Copy took, for Paste</summary>
+        public object[] Clipboard;
         public readonly Dictionary<string, Panel> Panels = new Dictionary<string, Panel>();
 
         bool DbTable(string name)
@@ -332,7 +333,7 @@ namespace LanrivoHost
                 case XFunctions.TObject_Operations:
                     return ModuleOperation(m, prm2, prm3, prm4);
                 case XFunctions.XSupport_CallPublished:
-                    WriteVar(prm4, CallPublished(W(prm2), Args(prm3)));
+                    WriteVar(prm4, CallPublished(m, W(prm2), Args(prm3)));
                     return 0;
             }
             throw new HostError(-1, "Function " + (int)f + " not supported");
@@ -352,10 +353,10 @@ namespace LanrivoHost
         }
 
         /// <summary>A published method "OBJECT.METHOD": GETFIELD name of the located record, COUNT</summary>
-        object CallPublished(string name, object[] args)
+        object CallPublished(HostModule caller, string name, object[] args)
         {
             string[] om = name.Split('.');
-            var m = objects.Values.OfType<HostModule>().FirstOrDefault(x => x.Name.Equals(om[0], StringComparison.OrdinalIgnoreCase));
+            var m = caller.Name.Equals(om[0], StringComparison.OrdinalIgnoreCase) ? caller : objects.Values.OfType<HostModule>().FirstOrDefault(x => x.Name.Equals(om[0], StringComparison.OrdinalIgnoreCase));
             if (m == null || om.Length != 2) throw new HostError(-1, "No published method " + name);
             switch (om[1].ToUpperInvariant())
             {
@@ -408,13 +409,13 @@ namespace LanrivoHost
                     PutW(prm3, file, 1024);
                     break;
                 case 14:
-                    m.Clipboard = m.Main.RecNo > 0 ? (object[])CurrentRow(m).Clone() : null;
-                    *(int*)prm3 = m.Clipboard != null ? 1 : 0;
+                    Clipboard = m.Main.RecNo > 0 ? (object[])CurrentRow(m).Clone() : null;
+                    *(int*)prm3 = Clipboard != null ? 1 : 0;
                     break;
                 case 15:
-                    bool paste = m.Clipboard != null && m.Main.RecNo > 0;
+                    bool paste = Clipboard != null && m.Main.RecNo > 0;
                     if (paste)
-                        for (int i = 1; i < m.Clipboard.Length; i++) CurrentRow(m)[i] = m.Clipboard[i];
+                        for (int i = 1; i < Clipboard.Length; i++) CurrentRow(m)[i] = Clipboard[i];
                     *(int*)prm3 = paste ? 1 : 0;
                     break;
                 case 16:
