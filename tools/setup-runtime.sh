@@ -19,7 +19,7 @@ apt-get install -y -qq --no-install-recommends qemu-user xvfb mono-devel libmono
   libgif7:armhf libjpeg62-turbo:armhf libpng16-16:armhf libtiff6:armhf libexif12:armhf libx11-6:armhf \
   libfontconfig1:armhf libfreetype6:armhf libharfbuzz0b:armhf libpango-1.0-0:armhf libpangocairo-1.0-0:armhf \
   >/dev/null
-tmp=$(mktemp -d); chmod 755 "$tmp"
+tmp=$(mktemp -d); chmod 777 "$tmp"  # apt downloads as _apt
 (cd "$tmp" && apt-get download -qq mono-runtime-sgen:armhf mono-runtime-common:armhf libgdiplus:armhf)
 mkdir -p "$DIR"
 for f in "$tmp"/*.deb; do dpkg-deb -x "$f" "$DIR"; done
