@@ -6,6 +6,7 @@
 #include <dlfcn.h>
 #include <stdlib.h>
 #include <stdint.h>
+#include <stdio.h>
 
 void *LoadLibrary(const char *name) { return dlopen(name, RTLD_NOW); }
 void *GetProcAddress(void *module, const char *name) { return dlsym(module, name); }
@@ -25,11 +26,21 @@ int VariantClear(void *v)
   return 0;
 }
 
+/* the registration is kept in the process environment, so that another copy of this library finds it too */
 typedef int (*invoke_fn)(int, int, int, int, int);
-static invoke_fn invoke;
-static int host_invoke(int prm0, int prm1, int prm2, int prm3, int prm4) { return invoke(prm0, prm1, prm2, prm3, prm4); }
-void XSetInvoke(invoke_fn p) { invoke = p; }
-void *XInitFromNet(int winhandle) { return invoke ? (void *)host_invoke : 0; }
+static invoke_fn registered(void)
+{
+  const char *p = getenv("LANRIVO_HOST_INVOKE");
+  return p ? (invoke_fn)strtoul(p, 0, 16) : 0;
+}
+static int host_invoke(int prm0, int prm1, int prm2, int prm3, int prm4) { return registered()(prm0, prm1, prm2, prm3, prm4); }
+void XSetInvoke(invoke_fn p)
+{
+  char hex[16];
+  snprintf(hex, sizeof hex, "%lx", (unsigned long)p);
+  setenv("LANRIVO_HOST_INVOKE", hex, 1);
+}
+void *XInitFromNet(int winhandle) { return registered() ? (void *)host_invoke : 0; }
 
 /* the host stand-in calls NetControlFunc (4 arguments) and event callbacks (3 arguments) through these */
 int XCall4(int (*fn)(int, int, int, int), int a, int b, int c, int d) { return fn(a, b, c, d); }
