@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Lanrivo;
 using LanrivoHost;
@@ -27,5 +28,13 @@ namespace Lanrivo.Tests
         }
 
         public static XSupport Support { get { return Example.S1init.Support; } }
+
+        /// <summary>What the host showed the user while the action ran</summary>
+        public static string[] ShownDuring(Action a)
+        {
+            int from = Host.Shown.Count;
+            a();
+            return Host.Shown.Skip(from).ToArray();
+        }
     }
 }

@@ -12,13 +12,6 @@ namespace Lanrivo.Tests
     {
         static Host host = Hosted.Host;
 
-        static string[] ShownDuring(Action a)
-        {
-            int from = host.Shown.Count;
-            a();
-            return host.Shown.Skip(from).ToArray();
-        }
-
         [Fact]
         public void LoadAssemblyCreatesS1initAtOnce()
         {
@@ -30,12 +23,12 @@ namespace Lanrivo.Tests
         public void LoadModuleAttachesTheCodeThatWorksOnIt()
         {
             HostModule customer = host.NewModule(Hosted.Prg, "CUSTOMER"), saldoc = host.NewModule(Hosted.Prg, "SALDOC");
-            Assert.Equal(new[] { "warning CUSTOMER Initialize" }, ShownDuring(() => Assert.Equal(1, host.LoadModule(customer, null, false))));
+            Assert.Equal(new[] { "warning CUSTOMER Initialize" }, Hosted.ShownDuring(() => Assert.Equal(1, host.LoadModule(customer, null, false))));
             Assert.Equal(0, host.LoadModule(saldoc, null, false));
             Assert.Equal(1, host.LoadModule(host.NewModule(Hosted.Prg, "SALDOC"), "SomeCode;customercode", false));
             Assert.Equal(1, host.LoadModule(saldoc, null, true));
             host.UnloadModule(customer);
-            Assert.Empty(ShownDuring(() => host.Message(customer, Msg.AfterPost)));
+            Assert.Empty(Hosted.ShownDuring(() => host.Message(customer, Msg.AfterPost)));
         }
 
         [Fact]
@@ -44,7 +37,7 @@ namespace Lanrivo.Tests
             HostModule m = host.NewModule(Hosted.Prg, "CUSTOMER");
             host.LoadModule(m, null, false);
             host.Locate(m, 2);
-            var shown = ShownDuring(() =>
+            var shown = Hosted.ShownDuring(() =>
             {
                 foreach (Msg msg in Enum.GetValues(typeof(Msg)))
                     if (msg < Msg.ExecCommand) host.Message(m, msg);

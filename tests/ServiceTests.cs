@@ -16,13 +16,6 @@ namespace Lanrivo.Tests
         static XSupport xs = Hosted.Support;
         static Host host = Hosted.Host;
 
-        static string[] ShownDuring(Action a)
-        {
-            int from = host.Shown.Count;
-            a();
-            return host.Shown.Skip(from).ToArray();
-        }
-
         [Fact]
         public void Objects()
         {
@@ -42,8 +35,8 @@ namespace Lanrivo.Tests
             int other = xs.CreateEmbeddedForm("SALDOC", control);
             Assert.Equal(0, xs.DestroyEmbeddedForm(other));
             Assert.Throws<S1Exception>(() => xs.DestroyEmbeddedForm(other));
-            Assert.Equal(new[] { "command CUSTOMER" }, ShownDuring(() => Assert.Equal(1, xs.ExecS1Command("CUSTOMER", null))));
-            Assert.Equal(new[] { "command NOSUCH[A=1] in host1" }, ShownDuring(() => Assert.Equal(0, xs.ExecS1Command("NOSUCH[A=1]", control))));
+            Assert.Equal(new[] { "command CUSTOMER" }, Hosted.ShownDuring(() => Assert.Equal(1, xs.ExecS1Command("CUSTOMER", null))));
+            Assert.Equal(new[] { "command NOSUCH[A=1] in host1" }, Hosted.ShownDuring(() => Assert.Equal(0, xs.ExecS1Command("NOSUCH[A=1]", control))));
         }
 
         [Fact]
@@ -55,7 +48,7 @@ namespace Lanrivo.Tests
             Assert.Equal("editor CUSTOMER: C0", xs.GetEditorData("CUSTOMER", "C0"));
             Assert.Equal("Delete this customer?", xs.GetXString("100", 2));
             Assert.Equal("Welcome to Lanrivo", xs.XGetText("GREETING"));
-            Assert.Equal(new[] { "Customer code is missing" }, ShownDuring(() => xs.GetMessage(100, 1)));
+            Assert.Equal(new[] { "Customer code is missing" }, Hosted.ShownDuring(() => xs.GetMessage(100, 1)));
             Assert.Equal("one thousand two hundred thirty-four and fifty cents", xs.Spell(1234.5));
             Assert.Equal("print://SALDOC/Main?key=10&template=T1", xs.PrintDocUrl("SALDOC", "Main", "10", "T1"));
             Assert.Equal("SELECT * FROM SALDOC WHERE COMPANY = 1000", xs.ResolveQuery("SELECT * FROM SALDOC WHERE COMPANY = :X.SYS.COMPANY"));
@@ -75,11 +68,11 @@ namespace Lanrivo.Tests
             Assert.Equal("stop here", Assert.Throws<Exception>(() => xs.Exception("stop here")).Message);
             host.Answer = 6;
             host.AnswerText = "new name";
-            Assert.Equal(new[] { "Delete this customer?" }, ShownDuring(() => Assert.Equal(6, xs.XQuestion(100, 2, 7))));
+            Assert.Equal(new[] { "Delete this customer?" }, Hosted.ShownDuring(() => Assert.Equal(6, xs.XQuestion(100, 2, 7))));
             Assert.Equal(6, xs.AskYesNo("Title", "Sure?"));
             Assert.Equal(6, xs.AskYesNoCancel("Title", "Sure?"));
             string value = "old name";
-            Assert.Equal(new[] { "Title: Name [old name]" }, ShownDuring(() => Assert.Equal(6, xs.InputQuery("Title", "Name", ref value, 0))));
+            Assert.Equal(new[] { "Title: Name [old name]" }, Hosted.ShownDuring(() => Assert.Equal(6, xs.InputQuery("Title", "Name", ref value, 0))));
             Assert.Equal("new name", value);
             xs.CloseApplication();
             Assert.True(host.Closed);
