@@ -48,7 +48,6 @@ namespace LanrivoHost
         [DllImport("XDll.dll")]
         internal static extern int XCall3(int fn, int a, int b, int c);
 
-        public static Host Current;
         readonly SoInvoke invoke;
         public readonly IntPtr InvokePtr;
         int net;
@@ -72,7 +71,6 @@ namespace LanrivoHost
             XSetInvoke(Marshal.GetFunctionPointerForDelegate(invoke));
             InvokePtr = XInitFromNet(0);
             OpenDatabase(database);
-            Current = this;
         }
 
         public int Add(object o)

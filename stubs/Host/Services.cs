@@ -59,6 +59,11 @@ namespace LanrivoHost
             return string.Concat(h.ComputeHash(Encoding.UTF8.GetBytes(value)).Select(b => b.ToString("X2")));
         }
 
+        bool IsAdmin(string user)
+        {
+            return Scalar("SELECT ADMIN FROM USERS WHERE NAME = @p1", user) == "1";
+        }
+
         bool ValidUser(string user, string password)
         {
             return Scalar("SELECT count(*) FROM USERS WHERE NAME = @p1 AND PASSWORD = @p2", user, Hash("SHA1", password)) == "1";
@@ -89,7 +94,7 @@ namespace LanrivoHost
             string user = W(dta[0]);
             if (!ValidUser(user, W(dta[1]))) throw new HostError(-1, "Login failed for user " + user);
             Bind(dta[6]);
-            return NewPrg(user, dta[2], dta[3], DateTime.FromOADate(*(double*)dta[4]), Scalar("SELECT ADMIN FROM USERS WHERE NAME = @p1", user) == "1");
+            return NewPrg(user, dta[2], dta[3], DateTime.FromOADate(*(double*)dta[4]), IsAdmin(user));
         }
 
         /// <summary>GetSupport: a connection described by an .xco file (USER=, COMPANY=, BRANCH= lines)</summary>
@@ -100,8 +105,7 @@ namespace LanrivoHost
                 .ToDictionary(a => a[0].Trim().ToUpperInvariant(), a => a[1].Trim());
             string user = kv.ContainsKey("USER") ? kv["USER"] : "";
             if (UserId(user) == 0) throw new HostError(-1, "Unknown user " + user);
-            return NewPrg(user, int.Parse(kv["COMPANY"]), kv.ContainsKey("BRANCH") ? int.Parse(kv["BRANCH"]) : 0, DateTime.Today,
-                Scalar("SELECT ADMIN FROM USERS WHERE NAME = @p1", user) == "1");
+            return NewPrg(user, int.Parse(kv["COMPANY"]), kv.ContainsKey("BRANCH") ? int.Parse(kv["BRANCH"]) : 0, DateTime.Today, IsAdmin(user));
         }
 
         int SupportCall(int prm0, XFunctions f, int prm2, int prm3, int prm4)
@@ -132,9 +136,10 @@ namespace LanrivoHost
                 case XFunctions.XSupport_GetMemoryTable:
                     MemTable mt;
                     string name = W(prm2);
-                    if (!memoryTables.TryGetValue(name, out mt) && (DbTable(name) || prm3 != 0))
+                    bool indb = !memoryTables.TryGetValue(name, out mt) && DbTable(name);
+                    if (mt == null && (indb || prm3 != 0))
                     {
-                        mt = memoryTables[name] = DbTable(name) ? Query("SELECT * FROM " + name) : new MemTable();
+                        mt = memoryTables[name] = indb ? Query("SELECT * FROM " + name) : new MemTable();
                         mt.Name = name;
                     }
                     if (mt == null) *(long*)prm4 = 0; else PutTable(prm4, mt);
