@@ -47,6 +47,8 @@ namespace LanrivoHost
         /// <summary>The record Copy took, for Paste</summary>
         public object[] Clipboard;
         public readonly Dictionary<string, Panel> Panels = new Dictionary<string, Panel>();
+        /// <summary>The windows HostHandle placed in a panel, by window handle</summary>
+        public readonly Dictionary<int, Panel> HostedWindows = new Dictionary<int, Panel>();
 
         bool DbTable(string name)
         {

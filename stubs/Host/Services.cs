@@ -231,6 +231,11 @@ namespace LanrivoHost
                     if (!EmbeddedForms.Remove(prm2)) throw new HostError(-1, "No embedded form " + prm2);
                     objects.Remove(prm2);
                     return 0;
+                case XFunctions.HostHandle:
+                    var hp = Panels.Values.FirstOrDefault(x => x.Handle.ToInt32() == prm2);
+                    if (hp == null) throw new HostError(-1, "No panel " + prm2);
+                    HostedWindows[prm0] = hp;
+                    return 0;
                 case XFunctions.XSupport_GetSQLResults:
                     var res = Query(W(prm2), Args(prm3));
                     WriteVar(prm4, res.Rows.Count == 0 ? null : res.Fields.Count == 1 ? res.Rows[0][0] : res.Rows[0]);
