@@ -506,7 +506,7 @@ namespace Lanrivo
                         case XFieldType.ftSmallInt:
                         case XFieldType.ftInteger:
                         case XFieldType.ftAutoInc:
-                            SetAsInteger(rowid, fieldid, (int)value);
+                            SetAsInteger(rowid, fieldid, Convert.ToInt32(value));
                             break;
                         case XFieldType.ftFloat:
                             SetAsFloat(rowid, fieldid, (double)value);

@@ -72,6 +72,7 @@ namespace Lanrivo.Tests
             Assert.False(form.TopLevel);
             host.CloseHandle(Hosted.Prg, handle);
             Assert.True(form.IsDisposed);
+            Assert.Equal(-2, host.OpenForm(Hosted.Prg, Path.Combine(Hosted.Bin, "Example.dll") + ";NoSuchForm", ""));
 
             XModule xm = Hosted.Support.CreateModule("CUSTOMER");
             var panel = new Panel();
@@ -95,6 +96,7 @@ namespace Lanrivo.Tests
             Assert.Equal("Hello world from user 1", host.CallFunction(Hosted.Prg, "Example", "Example.Functions.Greet", "world"));
             Assert.Equal("No such type [Example.Nothing].", Assert.Throws<HostError>(() => host.CallFunction(Hosted.Prg, "Example", "Example.Nothing.Greet", "")).Message);
             Assert.Equal("No such method [Missing].", Assert.Throws<HostError>(() => host.CallFunction(Hosted.Prg, "Example", "Example.Functions.Missing", "")).Message);
+            Assert.Equal("", host.CallFunction(Hosted.Prg, "Lanrivo.Tests", "Lanrivo.Tests.VoidFunction.Run", ""));
         }
 
         [Fact]
@@ -124,6 +126,14 @@ namespace Lanrivo.Tests
         {
             Assert.Throws<HostError>(() => host.CallFunction(Hosted.Prg, "Example", "Example.Nothing.Greet", ""));
             Assert.Equal("", host.GetException());
+            string name = new string('Ω', 300);
+            Assert.StartsWith("No such type [Example.", Assert.Throws<HostError>(() => host.CallFunction(Hosted.Prg, "Example", "Example." + name + ".Greet", "")).Message);
         }
+    }
+
+    /// <summary>A static function that returns nothing, for CallFunction</summary>
+    public static class VoidFunction
+    {
+        public static void Run(XSupport xs, string prm) { }
     }
 }

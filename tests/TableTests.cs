@@ -40,6 +40,8 @@ namespace Lanrivo.Tests
             Assert.Equal("abc", t.GetAsString(0, 6));
             Assert.Equal(date.AddDays(1), t[0, "D"]);
             Assert.Equal(new byte[] { 7 }, t[0, "B"]);
+            t[0, "S"] = (short)3;
+            Assert.Equal((short)3, t[0, "S"]);
             string longText = new string('x', 5000) + "end";
             t[0, "WM"] = longText;
             Assert.Equal(longText, t.GetAsString(0, "WM"));

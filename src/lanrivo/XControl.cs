@@ -110,9 +110,10 @@ namespace Lanrivo {
 
     private unsafe static void GetException(int Data){
       if (LastException != null){
-        int len = Math.Min(LastException.Length, 511);
+        int len = Math.Min(LastException.Length, 511), chars;
+        bool completed;
         fixed (char* p = LastException){
-          len = Encoding.Default.GetBytes(p, len, (byte *)Data, 511);
+          Encoding.Default.GetEncoder().Convert(p, len, (byte *)Data, 511, true, out chars, out len, out completed);
         }
         ((byte *)Data)[len] = 0;
         LastException = null;

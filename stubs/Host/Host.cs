@@ -117,14 +117,14 @@ namespace LanrivoHost
             finally { Marshal.FreeHGlobal(asm); }
         }
 
-        /// <summary>OpenForm "ASSEMBLY;Type" with call params: the handle of the embedded form</summary>
+        /// <summary>OpenForm "ASSEMBLY;Type" with call params: the handle of the embedded form, or the library's error code</summary>
         public int OpenForm(HostPrg prg, string form, string callparams)
         {
             IntPtr name = AllocA(form, Enc), prms = AllocA(callparams, Enc);
             try
             {
-                Send(prg.Handle, 6, name.ToInt32(), prms.ToInt32());
-                return *(int*)prms;
+                int r = Send(prg.Handle, 6, name.ToInt32(), prms.ToInt32());
+                return r != 0 ? r : *(int*)prms;
             }
             finally { Marshal.FreeHGlobal(name); Marshal.FreeHGlobal(prms); }
         }

@@ -271,7 +271,7 @@ namespace Lanrivo
             {
                 ThrowError("No such type [{0}].", typename);
             }
-            return res.ToString();
+            return Convert.ToString(res);
         }
 
         public unsafe static int DoCallFunction(XSupport xsupport, int* p)
@@ -902,7 +902,7 @@ namespace Lanrivo
                                 break;
                             }
                         }
-                        if (formtype.IsSubclassOf(typeof(Form)))
+                        if (formtype != null && formtype.IsSubclassOf(typeof(Form)))
                         {
                             Form mform = (Form)Activator.CreateInstance(formtype);
                             if (mform != null)
@@ -917,6 +917,8 @@ namespace Lanrivo
                                 AddControlForm(mform);
                             }
                         }
+                        else
+                            result = -2;
                     }
                     else
                         result = -2;
