@@ -1167,8 +1167,6 @@ namespace Lanrivo.Interop
             sbyte* prms = stackalloc sbyte[16];
 
 
-            XInterop.VarParams(prms, aparams);
-
             parms[0] = testprm;
             parms[1] = testprm2;
             parms[2] = XInterop.VarParams(prms, aparams);

@@ -78,6 +78,13 @@ namespace Lanrivo.Tests
             var panel = new Panel();
             Assert.True(xm.InsertControl(panel, "PANEL1"));
             Assert.Same(host.Panels["CUSTOMER.PANEL1"], panel.Parent);
+            var plain = new Form();
+            Assert.True(xm.InsertControl(plain, "PANEL1"));
+            Assert.False(plain.TopLevel);
+            bool closed = false;
+            plain.FormClosed += (s, e) => closed = true;
+            host.CloseHandle(Hosted.Prg, plain.Handle.ToInt32());
+            Assert.True(closed);
         }
 
         [Fact]

@@ -196,7 +196,7 @@ namespace Lanrivo {
         /// Inserts a winforms control
         /// </summary>
         public unsafe bool InsertControl(Control acontrol, string panel) {
-            if (acontrol.GetType().IsSubclassOf(typeof (Form))) {
+            if (acontrol is Form) {
                 ((Form) acontrol).TopLevel = false;
             }
             acontrol.Visible = true;
@@ -226,8 +226,9 @@ namespace Lanrivo {
             }
 
             if (value != 0) {
-                var source = new HwndSource(0, WS_CHILD | WS_VISIBLE, 0, 0, 0, (int) content.Width,
-                    (int) content.Height, "hi", (IntPtr) value);
+                content.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                var source = new HwndSource(0, WS_CHILD | WS_VISIBLE, 0, 0, 0, (int) content.DesiredSize.Width,
+                    (int) content.DesiredSize.Height, "hi", (IntPtr) value);
 
                 source.RootVisual = content;
                 XInterop.Invoke(source.Handle.ToInt32(), XFunctions.HostHandle, value, 0, 0);
@@ -283,8 +284,8 @@ namespace Lanrivo {
         
         public unsafe void SetProperty(string name, object value){
           void* vt = stackalloc byte[16];
-          IntPtr p = Marshal.StringToHGlobalAnsi(name);
           Marshal.GetNativeVariantForObject(value, (IntPtr) vt);
+          IntPtr p = Marshal.StringToHGlobalAnsi(name);
           try{
             Invoke(XFunctions.TObject_SetProperty, p.ToInt32(), (int) vt, 0);
           }

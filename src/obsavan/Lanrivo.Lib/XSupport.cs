@@ -198,7 +198,7 @@ namespace Lanrivo
             {
                 var index = args[i].ToLower().IndexOf(name);
                 if (index >= 0)
-                    return args[i].Substring(index + name.Length + 1);
+                    return args[i].Substring(Math.Min(index + name.Length + 1, args[i].Length));
             }
             return "";
         }
@@ -393,7 +393,7 @@ namespace Lanrivo
         private static void ClearItem(Object aform)
         {
             var type = aform.GetType();
-            if (type.IsSubclassOf(typeof(Form)))
+            if (typeof(Form).IsAssignableFrom(type))
                 ((Form)aform).Close();
             if (aform is Control) // not an HwndSource, without naming WPF, which Mono lacks
                 ((Control)aform).Dispose();
