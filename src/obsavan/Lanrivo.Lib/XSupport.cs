@@ -392,8 +392,7 @@ namespace Lanrivo
 
         private static void ClearItem(Object aform)
         {
-            var type = aform.GetType();
-            if (typeof(Form).IsAssignableFrom(type))
+            if (aform is Form)
                 ((Form)aform).Close();
             if (aform is Control) // not an HwndSource, without naming WPF, which Mono lacks
                 ((Control)aform).Dispose();
