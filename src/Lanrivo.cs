@@ -14,10 +14,10 @@ namespace Lanrivo
 
 
         /// <summary>Initializes the current XRow object </summary>
-        /// <param name="XTable">The parent XTable object</param>
-        internal XRow(XTable XTable)
+        /// <param name="table">The parent XTable object</param>
+        internal XRow(XTable table)
         {
-            databuf = XTable;
+            databuf = table;
         }
 
         /// <summary>Gets or sets field value as object </summary>
@@ -167,12 +167,12 @@ namespace Lanrivo
             {
                 for (int i = 0; i < count; i++)
                 {
-                    DataRow XRow = result.NewRow();
+                    DataRow row = result.NewRow();
                     for (int j = 0; j < fields; j++)
                     {
-                        XRow[j] = this[i, j + 1];
+                        row[j] = this[i, j + 1];
                     }
-                    result.Rows.Add(XRow);
+                    result.Rows.Add(row);
                 }
             }
             return result;
@@ -1277,7 +1277,7 @@ namespace Lanrivo.Interop
                 SetInvokePointer(ptr);
             }
             s1NetControl = new S1NetControl(XControl.NetControlFunc);
-            hp = GCHandle.Alloc(s1NetControl);
+            netControlHandle = GCHandle.Alloc(s1NetControl);
 
 
             return Marshal.GetFunctionPointerForDelegate(s1NetControl).ToInt32();
@@ -1303,7 +1303,7 @@ namespace Lanrivo.Interop
             currentDomain.AssemblyResolve += new ResolveEventHandler(XInterop.MyResolveEventHandler);
         }
 
-        private static System.Runtime.InteropServices.GCHandle hp;
+        private static GCHandle netControlHandle;
     }
 }
 

@@ -93,7 +93,7 @@ namespace Lanrivo {
             break;
           
           case ModuleMessage.AccessRights:
-            xs.AccessRigths((int*)Data, (int*)Ext);
+            xs.AccessRights((int*)Data, (int*)Ext);
             break;
           
           case ModuleMessage.ExtCommand:

@@ -249,11 +249,11 @@ namespace Lanrivo
             var t = asm.GetType(typename);
             if (t != null)
             {
-                typename = functionname.Substring(i + 1);
-                System.Reflection.MethodInfo method = t.GetMethod(typename);
+                var methodname = functionname.Substring(i + 1);
+                MethodInfo method = t.GetMethod(methodname);
                 if (method == null)
                 {
-                    ThrowError("No such method [{0}].", typename);
+                    ThrowError("No such method [{0}].", methodname);
                 }
                 else
                 {
@@ -949,7 +949,7 @@ namespace Lanrivo
             }
         }
 
-        internal unsafe void AccessRigths(int* Data, int* Ext)
+        internal unsafe void AccessRights(int* Data, int* Ext)
         {
             int framesecurity = 7;
             if (AccessDlg != null)
