@@ -987,7 +987,7 @@ namespace Lanrivo.Interop
         {
             char* msg = stackalloc char[512];
 
-            soInvoke(ptr, 99, (int)msg, 0, 0);
+            soInvoke(ptr, (int)XFunctions.GetLastError, (int)msg, 0, 0);
 
             throw new S1Exception(new String(msg));
         }
@@ -1085,7 +1085,7 @@ namespace Lanrivo.Interop
 
             if (soInvoke == null)
             {
-                folder = System.Environment.GetEnvironmentVariable("S1PATH");
+                folder = Environment.GetEnvironmentVariable("S1PATH");
                 if (folder == null)
                     folder = PrgPath;
                 LoadLanrivo(0, folder);
@@ -1121,7 +1121,7 @@ namespace Lanrivo.Interop
 
             if (path != null)
             {
-                string envpath = System.Environment.GetEnvironmentVariable("PATH");
+                string envpath = Environment.GetEnvironmentVariable("PATH");
 
                 if (envpath.IndexOf(path, StringComparison.OrdinalIgnoreCase) < 0 || ((envpath.Length != path.Length + envpath.IndexOf(path, StringComparison.OrdinalIgnoreCase)) && envpath[envpath.IndexOf(path, StringComparison.OrdinalIgnoreCase) + path.Length] != ';'))
                 {
@@ -1289,7 +1289,7 @@ namespace Lanrivo.Interop
         private delegate Int32 S1NetControl(Int32 Ptr, Int32 Msg, Int32 Data, Int32 Ext);
 
         private static S1NetControl s1NetControl = null;
-        private static String assemblyDir = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        private static String assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
         public unsafe static Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
         {

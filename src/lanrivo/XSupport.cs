@@ -23,7 +23,7 @@ namespace Lanrivo
 
         internal static List<XSupport> Programs = new List<XSupport>();
 
-        static ListDictionary extasm = new System.Collections.Specialized.ListDictionary();
+        static ListDictionary extasm = new ListDictionary();
         public AccessDelegate AccessDlg;
         public ExtDelegate ExtDlg;
         public XConnectionInfo Info;
@@ -44,9 +44,9 @@ namespace Lanrivo
                 int ahandle, dbinfo;
                 fixed (char* ak = xconame, sk = serialno, ek = extraprm)
                 {
-                    prm[0] = (int)((serialno == "") ? 0 : (int)sk);
+                    prm[0] = serialno == "" ? 0 : (int)sk;
                     prm[1] = (int)ak;
-                    prm[2] = (int)((extraprm == "") ? 0 : (int)ek);
+                    prm[2] = extraprm == "" ? 0 : (int)ek;
                     XInterop.Invoke(0, XFunctions.XSupport_GetSupport, (int)prm, (int)&ahandle, (int)&dbinfo);
                 }
                 Init(ahandle);
@@ -118,7 +118,7 @@ namespace Lanrivo
 
         public static string PrepareXCO(string xconame, params object[] args)
         {
-            return String.Format(File.ReadAllText(Path.Combine(Lanrivo.Interop.XInterop.PrgPath, xconame)), args);
+            return String.Format(File.ReadAllText(Path.Combine(XInterop.PrgPath, xconame)), args);
         }
 
         private static void ThrowError(string error, string prm = "")
@@ -126,33 +126,33 @@ namespace Lanrivo
             throw new Exception(string.Format(error, prm));
         }
 
-        private static System.Reflection.Assembly LoadExtended(object sender, ResolveEventArgs args)
+        private static Assembly LoadExtended(object sender, ResolveEventArgs args)
         {
-            string name = new System.Reflection.AssemblyName(args.Name).Name;
+            string name = new AssemblyName(args.Name).Name;
             if (!name.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
             {
                 name = String.Concat(name, ".dll");
             }
             foreach (string path in XSupport.SearchPaths)
             {
-                string filename = System.IO.Path.Combine(path, name);
-                if (System.IO.File.Exists(filename))
+                string filename = Path.Combine(path, name);
+                if (File.Exists(filename))
                 {
-                    return System.Reflection.Assembly.LoadFile(filename);
+                    return Assembly.LoadFile(filename);
                 }
             }
             return null;
         }
 
-        public System.Reflection.Assembly TryLoad(string modulename)
+        public Assembly TryLoad(string modulename)
         {
             foreach (string path in SearchPaths)
             {
-                string filename = System.IO.Path.Combine(path, modulename);
+                string filename = Path.Combine(path, modulename);
                 if (File.Exists(filename))
-                    return System.Reflection.Assembly.LoadFile(filename);
+                    return Assembly.LoadFile(filename);
             }
-            return System.Reflection.Assembly.LoadFrom(modulename);
+            return Assembly.LoadFrom(modulename);
         }
 
         private static void AddPaths(string afilename)
@@ -218,7 +218,7 @@ namespace Lanrivo
                 currentDomain = AppDomain.CurrentDomain;
                 currentDomain.AssemblyResolve += new ResolveEventHandler(LoadExtended);
                 SearchPaths.Add(
-                    System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location));
+                    Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
                 // Check command line switch /netpath
                 string netpath = GetCommandVariable("/netpath");
                 // if provided then save it to the search paths
@@ -286,7 +286,7 @@ namespace Lanrivo
         /// <param name="modulename"></param>
         public void LoadAssembly(string modulename)
         {
-            System.Reflection.Assembly asm = System.Reflection.Assembly.LoadFrom(modulename);
+            Assembly asm = Assembly.LoadFrom(modulename);
             if (asm != null)
             {
                 foreach (var type in asm.GetTypes())
@@ -316,7 +316,7 @@ namespace Lanrivo
                         return true;
                 }
             }
-            var attr = System.Attribute.GetCustomAttribute(type, typeof(WorksOnAttribute)) as WorksOnAttribute;
+            var attr = Attribute.GetCustomAttribute(type, typeof(WorksOnAttribute)) as WorksOnAttribute;
             return ((attr != null) && (ModuleName.Equals(attr.ModuleNames, StringComparison.OrdinalIgnoreCase)));
         }
 
@@ -460,17 +460,12 @@ namespace Lanrivo
 
         public string ExecReport(string objname, string listname, string format, string aprms = null)
         {
-            string s4;
-            if (aprms == null)
-                s4 = "";
-            else
-                s4 = aprms;
             string result;
             unsafe
             {
                 int* prm = stackalloc int[4];
                 sbyte* temp = stackalloc sbyte[256];
-                fixed (char* s0 = objname, s1 = listname, s2 = format, s3 = s4)
+                fixed (char* s0 = objname, s1 = listname, s2 = format, s3 = aprms ?? "")
                 {
                     SetParamValues(prm, (int)s0, (int)s1, (int)s3, (int)s2);
                     Invoke(XFunctions.XSupport_ExecReport, (int)prm, (int)temp, 0);
@@ -799,7 +794,7 @@ namespace Lanrivo
         {
             unsafe
             {
-                char* retCtx = (char*)0;
+                char* retCtx = null;
                 try
                 {
                     fixed (char* sx = context, so = op, sp = prms)
@@ -819,7 +814,7 @@ namespace Lanrivo
         {
             unsafe
             {
-                char* s1 = (char*)0;
+                char* s1 = null;
                 string result;
                 fixed (char* s0 = request)
                 {
@@ -865,10 +860,10 @@ namespace Lanrivo
 
         private void SetFieldValue(Type type, object obj, string fieldname, object value)
         {
-            System.Reflection.FieldInfo finfo = type.GetField(fieldname, System.Reflection.BindingFlags.IgnoreCase |
-                                                  System.Reflection.BindingFlags.Instance |
-                                                  System.Reflection.BindingFlags.Public |
-                                                  System.Reflection.BindingFlags.NonPublic
+            FieldInfo finfo = type.GetField(fieldname, BindingFlags.IgnoreCase |
+                                                  BindingFlags.Instance |
+                                                  BindingFlags.Public |
+                                                  BindingFlags.NonPublic
                                                   );
             if (finfo != null)
                 finfo.SetValue(obj, value);
@@ -889,7 +884,7 @@ namespace Lanrivo
                 string[] formpath = FormName.Split(';');
                 if (formpath.Length >= 2)
                 {
-                    System.Reflection.Assembly modf = System.Reflection.Assembly.LoadFrom(formpath[0]);
+                    Assembly modf = Assembly.LoadFrom(formpath[0]);
                     if (modf != null)
                     {
                         Type formtype = null;
@@ -907,7 +902,7 @@ namespace Lanrivo
                             if (mform != null)
                             {
                                 SetFieldValue(formtype, mform, "XSupport", this);
-                                if (callparams != (string)null)
+                                if (callparams != null)
                                     SetFieldValue(formtype, mform, "XCallParams", callparams);
                                 mform.TopLevel = false;
                                 mform.CreateControl();
@@ -944,7 +939,7 @@ namespace Lanrivo
                 ds.Tables.Add(dt);
                 ds.WriteXml(
                     new string((sbyte*)Ext[2]),
-                    ((Ext[1] != 0) ? System.Data.XmlWriteMode.WriteSchema : System.Data.XmlWriteMode.IgnoreSchema)
+                    ((Ext[1] != 0) ? XmlWriteMode.WriteSchema : XmlWriteMode.IgnoreSchema)
                     );
             }
         }
@@ -1296,14 +1291,13 @@ namespace Lanrivo
         {
             unsafe
             {
-                char* result = (char*)0;
+                char* result = null;
                 try
                 {
                     fixed (char* n = name)
                     {
                         Invoke(XFunctions.XSupport_Operations, (int)n, (int)&result, 21);
-                        String val = new string(result);
-                        return val;
+                        return new string(result);
                     }
                 }
                 finally
@@ -1313,7 +1307,7 @@ namespace Lanrivo
             }
         }
 
-        public int CreateEmbeddedForm(string command, System.Windows.Forms.Control control, ref XModule module)
+        public int CreateEmbeddedForm(string command, Control control, ref XModule module)
         {
             unsafe
             {
@@ -1332,7 +1326,7 @@ namespace Lanrivo
             }
         }
 
-        public int CreateEmbeddedForm(string command, System.Windows.Forms.Control control)
+        public int CreateEmbeddedForm(string command, Control control)
         {
             unsafe
             {
@@ -1379,7 +1373,7 @@ namespace Lanrivo
         {
             unsafe
             {
-                char* s1 = (char*)0;
+                char* s1 = null;
                 string result;
                 fixed (char* s0 = request, su = url)
                 {
