@@ -87,7 +87,7 @@ namespace Lanrivo
         }
     }
 
-    /// <summary>XTable is the object that represents a multidimential 
+    /// <summary>XTable is the object that represents a multidimensional 
     /// in-memory table </summary>
     public partial class XTable : XDisposable
     {
@@ -219,7 +219,7 @@ namespace Lanrivo
         //https://msdn.microsoft.com/en-us/library/system.datetime(v=vs.110).aspx
 
         /// <summary>Gets field value as Integer as it is stored
-        /// in the memory table. This method movers directly
+        /// in the memory table. This method moves directly
         /// to Delphi (or C++) without marshalling</summary>
         /// <param name="rowid">Record number in memory table</param>
         /// <param name="fieldid">Field number in memory table</param>
@@ -232,7 +232,7 @@ namespace Lanrivo
         }
 
         /// <summary>Sets field value as Integer as it is stored
-        /// in the memory table. This method movers directly
+        /// in the memory table. This method moves directly
         /// to Delphi (or C++) without marshalling</summary>
         /// <param name="rowid">Record number in memory table</param>
         /// <param name="fieldid">Field number in memory table</param>
@@ -264,7 +264,7 @@ namespace Lanrivo
         }
 
         /// <summary>Gets field value as Float as it is stored
-        /// in the memory table. This method movers directly
+        /// in the memory table. This method moves directly
         /// to Delphi (or C++) without marshalling</summary>
         /// <param name="rowid">Record number in memory table</param>
         /// <param name="fieldid">Field number in memory table</param>
@@ -278,7 +278,7 @@ namespace Lanrivo
 
 
         /// <summary>Sets field value as Float as it is stored
-        /// in the memory table. This method movers directly
+        /// in the memory table. This method moves directly
         /// to Delphi (or C++) without marshalling</summary>
         /// <param name="rowid">Record number in memory table</param>
         /// <param name="fieldid">Field number in memory table</param>
@@ -310,7 +310,7 @@ namespace Lanrivo
 
 
         /// <summary>Gets field value as DateTime as it is stored
-        /// in the memory table. This method movers directly
+        /// in the memory table. This method moves directly
         /// to Delphi (or C++) without marshalling</summary>
         /// <param name="rowid">Record number in memory table</param>
         /// <param name="fieldid">Field number in memory table</param>
@@ -324,7 +324,7 @@ namespace Lanrivo
 
 
         /// <summary>Sets field value as DateTime as it is stored
-        /// in the memory table. This method movers directly
+        /// in the memory table. This method moves directly
         /// to Delphi (or C++) without marshalling</summary>
         /// <param name="rowid">Record number in memory table</param>
         /// <param name="fieldid">Field number in memory table</param>
@@ -358,7 +358,7 @@ namespace Lanrivo
 
 
         /// <summary>Gets field value as a string as it is stored
-        /// in the memory table. This method movers directly
+        /// in the memory table. This method moves directly
         /// to Delphi (or C++) without marshalling</summary>
         /// <param name="rowid">Record number in memory table</param>
         /// <param name="fieldid">Field number in memory table</param>
@@ -382,7 +382,7 @@ namespace Lanrivo
         }
 
         /// <summary>Sets field value as a string as it is stored
-        /// in the memory table. This method movers directly
+        /// in the memory table. This method moves directly
         /// to Delphi (or C++) without marshalling</summary>
         /// <param name="rowid">Record number in memory table</param>
         /// <param name="fieldid">Field number in memory table</param>
@@ -404,7 +404,7 @@ namespace Lanrivo
         }
 
         /// <summary>Sets field value as a string as it is stored
-        /// in the memory table.This method movers directly
+        /// in the memory table. This method moves directly
         /// to Delphi (or C++) without marshalling</summary>
         /// <param name="rowid">Record number in memory table</param>
         /// <param name="fieldname">Field name in memory table</param>
@@ -415,7 +415,7 @@ namespace Lanrivo
         }
 
         /// <summary>Sets field value as a buffer as it is stored
-        /// in the memory table. This method movers directly
+        /// in the memory table. This method moves directly
         /// to Delphi (or C++) without marshalling</summary>
         /// <param name="rowid">Record number in memory table</param>
         /// <param name="fieldid">Field name in memory table</param>
@@ -808,7 +808,7 @@ namespace Lanrivo
             return result.ToString();
         }
 
-        /// <summary>Creates a JSON output of datast contents.  This method calls
+        /// <summary>Creates a JSON output of dataset contents.  This method calls
         /// the corresponding XSupport.TDatabuf method to generate output. </summary>
         public unsafe string JSON()
         {
@@ -1317,8 +1317,8 @@ namespace Lanrivo
         acDelete = 4,
         acNoExecute = 8
     }
-    // Module Messages. these are the basic interupts of the .NET framework with the 
-    // Guest application. Each interupt contains method generic parameters whose values
+    // Module Messages. these are the basic interrupts of the .NET framework with the 
+    // Guest application. Each interrupt contains method generic parameters whose values
     // are used depending on the context of each integration method. For example:
     // Method: OpenPrg, Prm: LS1Control, Data: User Data as String, Ext: reUsed as an Int32
     internal enum ModuleMessage : int
@@ -1350,7 +1350,7 @@ namespace Lanrivo
 
     // Module state refers to primary internal operations
     // of the standard table form
-    // related to Transaction identification, querries etc.
+    // related to Transaction identification, queries etc.
     public enum ModuleState : int
     {
         msNone = 0,

@@ -7,7 +7,7 @@ using System.Windows;
 
 namespace Lanrivo {
   /// <summary>
-  /// The XControl class allows an assembly to interract with Lanrivo. 
+  /// The XControl class allows an assembly to interact with Lanrivo. 
   /// You must call XControl in each assembly used by Lanrivo at start-up (Sub Main)
   /// </summary>
   public static class XControl{

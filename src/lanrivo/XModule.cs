@@ -73,7 +73,7 @@ namespace Lanrivo {
 
         /// <summary>
         /// Post the current dataset to the database. Include new rows and updates as permitted. Returns
-        /// the code for the rows affected or -1 for too many rows affected if update only occured.
+        /// the code for the rows affected or -1 for too many rows affected if update only occurred.
         /// </summary>
         public unsafe int PostData() {
             int N;
@@ -83,7 +83,7 @@ namespace Lanrivo {
 
         /// <summary>
         /// Send all data from the object datasets marked for posting (new/modified) to the server for processing. 
-        /// Returns the code for the rows affected or -1 for too many rows affected if update only occured.
+        /// Returns the code for the rows affected or -1 for too many rows affected if update only occurred.
         /// </summary>
         public unsafe int BatchExecute() {
             int I;
@@ -99,7 +99,7 @@ namespace Lanrivo {
         }
 
         /// <summary>
-        /// Return parent module. Returns null if the the object has no parent. Valid for Data Cube Form.
+        /// Return parent module. Returns null if the object has no parent. Valid for Data Cube Form.
         /// </summary>
         public unsafe XModule GetParentModule() {
             int val;

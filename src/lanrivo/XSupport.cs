@@ -94,7 +94,7 @@ namespace Lanrivo
         }
 
         /// <summary>
-        /// Initialize the interop funcion pointer of LanriVo
+        /// Initialize the interop function pointer of Lanrivo
         /// </summary>
         /// <param name="winhandle">the main window handle of the application</param>
         public static void InitInterop(int winhandle = 0, string libname = null)
@@ -399,7 +399,7 @@ namespace Lanrivo
         }
 
         /// <summary>
-        /// Обработва хендъла за формата.
+        /// Closes the form that has the given handle.
         /// </summary>
         /// <param name="AHandle"></param>
         internal void ClearForm(int AHandle)
